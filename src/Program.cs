@@ -70,7 +70,7 @@ internal class Program
                 src.CopyTo(dst);
             }
 
-            string app = Directory.GetFiles(temp, "TuneNest.App_*.msix").FirstOrDefault();
+            string? app = Directory.GetFiles(temp, "TuneNest.App_*.msix").FirstOrDefault();
             string[] deps = Directory.GetFiles(temp, "Microsoft.WindowsAppRuntime*.msix");
             string cert = Path.Combine(temp, "TuneNest-test.cer");
             if (app == null || !File.Exists(cert))
